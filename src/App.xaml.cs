@@ -294,7 +294,8 @@ namespace Launcher
 				var processStartInfo = new ProcessStartInfo
 				{
 					FileName = this.ExectuableName,
-					WorkingDirectory = this.ApplicationPath
+					WorkingDirectory = this.ApplicationPath,
+					Arguments = this.Arguments
 				};
 
 				Process.Start(processStartInfo);
@@ -480,7 +481,7 @@ namespace Launcher
 				using (HttpClient httpClient = new HttpClient(handler))
 				{
 					// set the endpoint
-					string host = "https://equipment-api.example/";
+					string host = ConfigurationManager.AppSettings["EquipmentApiUrl"];
 					string route = "api/versionstatus";
 					var endpoint = new Uri(host + route);
 
