@@ -168,7 +168,7 @@ namespace Launcher
 			{
 				if (File.Exists(this.AppDataPath + "\\AppData.json"))
 				{
-					defaultReturn = JsonConvert.DeserializeObject<AppData>(File.ReadAllText(this.AppDataPath + "\\AppData.json"));
+					defaultReturn = JsonConvert.DeserializeObject<AppData>(File.ReadAllText(this.AppDataPath + "\\AppData.json")) ?? defaultReturn;
 					logger.Info($"Existing AppData file located and read - RebootCount: {defaultReturn.RebootCount}");
 				}
 				else
@@ -239,8 +239,8 @@ namespace Launcher
 					if (element.Current.Name == this.WindowName)
 					{
 						// desired window has been loaded
-						this.appLoaded.Set();
 						this.timedOut = false;
+						this.appLoaded.Set();
 					}
 				}
 			}

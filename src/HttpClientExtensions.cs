@@ -12,6 +12,8 @@ namespace Launcher
 		{
 			using (var response = await client.GetAsync(requestUri, HttpCompletionOption.ResponseHeadersRead))
 			{
+				// an error answer is no update file
+				response.EnsureSuccessStatusCode();
 				var contentLength = response.Content.Headers.ContentLength;
 
 				using (var download = await response.Content.ReadAsStreamAsync())

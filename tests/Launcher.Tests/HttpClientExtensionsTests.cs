@@ -62,6 +62,17 @@ namespace Launcher.Tests
 			Assert.Empty(progress.Reports);
 		}
 
+		[Fact]
+		public async Task DownloadAsync_ErrorStatus_ThrowsWithoutWritingTheBody()
+		{
+			byte[] body = Body(1000);
+			var destination = new MemoryStream();
+
+			await Assert.ThrowsAsync<HttpRequestException>(() => Serve(body, chunked: false, (client, url) => client.DownloadAsync(url, destination, CancellationToken.None), HttpStatusCode.NotFound));
+
+			Assert.Empty(destination.ToArray());
+		}
+
 		private static byte[] Body(int length)
 		{
 			var body = new byte[length];
@@ -70,9 +81,9 @@ namespace Launcher.Tests
 		}
 
 		/// <summary>
-		/// Serves body once from 127.0.0.1, in several writes, while download runs against it.
+		/// Serves body once from 127.0.0.1 with status, in several writes, while download runs against it.
 		/// </summary>
-		private async Task Serve(byte[] body, bool chunked, Func<HttpClient, string, Task> download)
+		private async Task Serve(byte[] body, bool chunked, Func<HttpClient, string, Task> download, HttpStatusCode status = HttpStatusCode.OK)
 		{
 			var probe = new TcpListener(IPAddress.Loopback, 0);
 			probe.Start();
@@ -87,6 +98,7 @@ namespace Launcher.Tests
 				Task server = Task.Run(async () =>
 				{
 					HttpListenerContext context = await listener.GetContextAsync();
+					context.Response.StatusCode = (int)status;
 					if (chunked)
 					{
 						context.Response.SendChunked = true;
