@@ -24,7 +24,7 @@ namespace Launcher
 		public string ApplicationName { get; set; }
 		public string ApplicationVersion { get; set; }
 		public string ApplicationPath { get; set; }
-		public string ExectuableName { get; set; }
+		public string ExecutableName { get; set; }
 		public string AppDataPath { get; set; }
 		public string Arguments { get; set; }
 		public string WindowName { get; set; }
@@ -108,7 +108,7 @@ namespace Launcher
 
 			// load application configuration settings from App.config
 			ApplicationName = ConfigurationManager.AppSettings["ApplicationName"];
-			ExectuableName = ConfigurationManager.AppSettings["ExecutableName"];
+			ExecutableName = ConfigurationManager.AppSettings["ExecutableName"];
 			ApplicationPath = ConfigurationManager.AppSettings["ApplicationPath"];
 			WindowName = ConfigurationManager.AppSettings["WindowName"];
 			Arguments = ConfigurationManager.AppSettings["Arguments"];
@@ -130,7 +130,7 @@ namespace Launcher
 
 			logger.Info("Launcher startup - configuration");
 			logger.Info("ApplicationName : " + ApplicationName);
-			logger.Info("Path Executable : " + ApplicationPath + ExectuableName);
+			logger.Info("Path Executable : " + ApplicationPath + ExecutableName);
 			logger.Info("Window Name     : " + WindowName);
 			logger.Info("Arguments       : " + Arguments);
 			logger.Info($"MaxStartAttempts: {MaxStartAttempts}");
@@ -293,7 +293,7 @@ namespace Launcher
 			{
 				var processStartInfo = new ProcessStartInfo
 				{
-					FileName = this.ExectuableName,
+					FileName = this.ExecutableName,
 					WorkingDirectory = this.ApplicationPath,
 					Arguments = this.Arguments
 				};
@@ -381,9 +381,9 @@ namespace Launcher
 			Version result = null;
 			try
 			{
-				if (File.Exists(this.ApplicationPath + "/" + this.ExectuableName))
+				if (File.Exists(this.ApplicationPath + "/" + this.ExecutableName))
 				{
-					result = Assembly.LoadFile(this.ApplicationPath + "/" + this.ExectuableName).GetName().Version;
+					result = Assembly.LoadFile(this.ApplicationPath + "/" + this.ExecutableName).GetName().Version;
 				}
 				else
 				{
