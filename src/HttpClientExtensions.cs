@@ -29,7 +29,7 @@ namespace Launcher
 					var progressWrapper = new Progress<long>(totalBytes => progress.Report((float)totalBytes / contentLength.Value));
 					await download.CopyToAsync(destination, 81920, cancellationToken, progressWrapper);
 					
-					(progress as IProgress<float>)?.Report(1.0f);
+					progress.Report(1.0f);
 				}
 			}
 		}
